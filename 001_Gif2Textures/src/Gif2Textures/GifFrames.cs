@@ -441,11 +441,11 @@ namespace Gif2Textures
                         }
                     }
                     // Cell size is rebuilt from the scaled frame plus the 2-pixel border. The
-                    // count is forced to the limit, since framesPerTexture frames per texture fits
-                    // within it.
+                    // count is what the chosen grid needs, never more than the limit, since the
+                    // grid holds at least framesPerTexture frames.
                     singleWidth = Mathf.RoundToInt(m_FrameWidth * maxRatio) + 2;
                     singleHeight = Mathf.RoundToInt(m_FrameHeight * maxRatio) + 2;
-                    packedTextureCount = maxTextureCount;
+                    packedTextureCount = (totalPackedFrameCount + widthCountOfRestTextures * heightCountOfRestTextures - 1) / (widthCountOfRestTextures * heightCountOfRestTextures);
                 }
 
                 if (excludeFirstFrame)
