@@ -7,7 +7,7 @@ namespace UnityEngine
 {
     public enum TextureFormat
     {
-        RGBA32 = 4,
+        RGBA32,
     }
 
     public class Texture : Object
@@ -33,7 +33,7 @@ namespace UnityEngine
         {
             if (colors.Length != width * height)
             {
-                throw new ArgumentException("Array size must be at least width*height");
+                throw new ArgumentException("colors must hold width * height pixels");
             }
             m_Pixels = (Color32[])colors.Clone();
         }
