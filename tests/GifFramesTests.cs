@@ -91,6 +91,15 @@ public class GifFramesTests
     }
 
     [Fact]
+    public void FrameWiderThanMaxTextureSizeKeepsOneColumnInTheLastTexture()
+    {
+        var gifFrames = Load("wide.gif", new GifFrames.Config { MaxTextureSize = 8 });
+
+        Assert.Equal(new[] { (8, 2), (10, 4) }, gifFrames.GetLoadedTextures().Select(t => (t.width, t.height)));
+        Assert.Equal(Blue, Pixel(gifFrames, 1, 7, 1));
+    }
+
+    [Fact]
     public void LoadAsyncReachesSucceedWithTheSameFrames()
     {
         var gifFrames = new GifFrames();

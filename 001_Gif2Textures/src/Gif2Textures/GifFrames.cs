@@ -257,9 +257,7 @@ namespace Gif2Textures
                         });
                     }
                 }
-                // With only one texture this divides by zero, so in float the progress becomes NaN
-                // or infinity.
-                m_LoadingProgress = (float)i / (textureCount - 1);
+                m_LoadingProgress = (float)(i + 1) / textureCount;
             }
             if (!isTextureDataCompleted)
             {
@@ -277,8 +275,9 @@ namespace Gif2Textures
             m_FrameWidth = fromCache.m_FrameWidth;
             m_FrameHeight = fromCache.m_FrameHeight;
             // The cached config replaces the one passed in. It matched on every compared field,
-            // but CacheTextureToPath comes from the cache.
+            // and CacheTextureToPath stays the folder the cache was read from.
             m_Config = fromCache.m_Config;
+            m_Config.CacheTextureToPath = cacheTexturePath;
             m_CurrentLoadingState = LoadingState.SUCCEED;
             return true;
         }
@@ -481,7 +480,7 @@ namespace Gif2Textures
                         // maxTextureSize, becomes the limit for the last texture.
                         lastTextureSizeLimit = Mathf.Min(lastTextureSizeLimit, Mathf.Max(Mathf.NextPowerOfTwo(singleWidth * i), Mathf.NextPowerOfTwo(singleHeight * (lackOfTextureCount + i - 1) / i)));
                     }
-                    widthCountOfOtherTextures = Mathf.Min(lackOfTextureCount, lastTextureSizeLimit / singleWidth);
+                    widthCountOfOtherTextures = Mathf.Max(Mathf.Min(lackOfTextureCount, lastTextureSizeLimit / singleWidth), 1);
                     // Rows are derived from the column count, and columns are then recomputed from
                     // those rows. This balances the grid, e.g. 5 frames with 4 columns gives 2
                     // rows, then 3 columns.
