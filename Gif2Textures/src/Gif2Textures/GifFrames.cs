@@ -369,10 +369,10 @@ namespace Gif2Textures
             var backTextureHeight = singleHeight;
             var widthOfTexturesExceptFirst = singleWidth;
             var heightOfTexturesExceptFirst = singleHeight;
-            var widthCountOfOtherTextures = 1;
-            var heightCountOfOtherTextures = 1;
-            var textureOtherThanLastWidth = singleWidth;
-            var textureOtherThanLastHeight = singleHeight;
+            var widthCountOfLastTexture = 1;
+            var heightCountOfLastTexture = 1;
+            var lastTextureWidth = singleWidth;
+            var lastTextureHeight = singleHeight;
             if (enableAtlas)
             {
                 // Each atlas cell gets a 1-pixel border on every side so that filtering does not
@@ -463,31 +463,31 @@ namespace Gif2Textures
                     widthOfTexturesExceptFirst = backTextureWidth = widthCountOfSingleTexture * singleWidth;
                     heightOfTexturesExceptFirst = backTextureHeight = heightCountOfSingleTexture * singleHeight;
                 }
-                widthCountOfOtherTextures = widthCountOfRestTextures;
-                heightCountOfOtherTextures = heightCountOfRestTextures;
+                widthCountOfLastTexture = widthCountOfRestTextures;
+                heightCountOfLastTexture = heightCountOfRestTextures;
                 var lastTextureSizeLimit = maxTextureSize;
-                textureOtherThanLastWidth = widthOfTexturesExceptFirst;
-                textureOtherThanLastHeight = heightOfTexturesExceptFirst;
+                lastTextureWidth = widthOfTexturesExceptFirst;
+                lastTextureHeight = heightOfTexturesExceptFirst;
 
                 // means lacking of textures in the last row or column
                 if (totalPackedFrameCount % (widthCountOfRestTextures * heightCountOfRestTextures) != 0)
                 {
-                    var lackOfTextureCount = totalPackedFrameCount % (widthCountOfRestTextures * heightCountOfRestTextures);
-                    for (var i = 1; i <= lackOfTextureCount; ++i)
+                    var lastTextureFrameCount = totalPackedFrameCount % (widthCountOfRestTextures * heightCountOfRestTextures);
+                    for (var i = 1; i <= lastTextureFrameCount; ++i)
                     {
                         // For each column count i, this takes the power-of-two size covering i
                         // columns and the rows they need. The smallest such size, capped by
                         // maxTextureSize, becomes the limit for the last texture.
-                        lastTextureSizeLimit = Mathf.Min(lastTextureSizeLimit, Mathf.Max(Mathf.NextPowerOfTwo(singleWidth * i), Mathf.NextPowerOfTwo(singleHeight * (lackOfTextureCount + i - 1) / i)));
+                        lastTextureSizeLimit = Mathf.Min(lastTextureSizeLimit, Mathf.Max(Mathf.NextPowerOfTwo(singleWidth * i), Mathf.NextPowerOfTwo(singleHeight * (lastTextureFrameCount + i - 1) / i)));
                     }
-                    widthCountOfOtherTextures = Mathf.Max(Mathf.Min(lackOfTextureCount, lastTextureSizeLimit / singleWidth), 1);
+                    widthCountOfLastTexture = Mathf.Max(Mathf.Min(lastTextureFrameCount, lastTextureSizeLimit / singleWidth), 1);
                     // Rows are derived from the column count, and columns are then recomputed from
                     // those rows. This balances the grid, e.g. 5 frames with 4 columns gives 2
                     // rows, then 3 columns.
-                    heightCountOfOtherTextures = (lackOfTextureCount + widthCountOfOtherTextures - 1) / widthCountOfOtherTextures;
-                    widthCountOfOtherTextures = (lackOfTextureCount + heightCountOfOtherTextures - 1) / heightCountOfOtherTextures;
-                    textureOtherThanLastWidth = widthCountOfOtherTextures * singleWidth;
-                    textureOtherThanLastHeight = heightCountOfOtherTextures * singleHeight;
+                    heightCountOfLastTexture = (lastTextureFrameCount + widthCountOfLastTexture - 1) / widthCountOfLastTexture;
+                    widthCountOfLastTexture = (lastTextureFrameCount + heightCountOfLastTexture - 1) / heightCountOfLastTexture;
+                    lastTextureWidth = widthCountOfLastTexture * singleWidth;
+                    lastTextureHeight = heightCountOfLastTexture * singleHeight;
                 }
             }
             else if (shrinkFrame)
@@ -511,11 +511,11 @@ namespace Gif2Textures
                 {
                     singleWidth = newWidth;
                     widthOfTexturesExceptFirst = newWidth;
-                    textureOtherThanLastWidth = newWidth;
+                    lastTextureWidth = newWidth;
                     backTextureWidth = newWidth;
                     singleHeight = newHeight;
                     heightOfTexturesExceptFirst = newHeight;
-                    textureOtherThanLastHeight = newHeight;
+                    lastTextureHeight = newHeight;
                     backTextureHeight = newHeight;
                 }
             }
@@ -533,8 +533,8 @@ namespace Gif2Textures
                 }
             }
             // Set size of texture of index [totalTextureCount - 1]
-            m_TextureSizes[totalTextureCount - 1].x = textureOtherThanLastWidth;
-            m_TextureSizes[totalTextureCount - 1].y = textureOtherThanLastHeight;
+            m_TextureSizes[totalTextureCount - 1].x = lastTextureWidth;
+            m_TextureSizes[totalTextureCount - 1].y = lastTextureHeight;
 
             var frameIdx = 0;
 
@@ -638,13 +638,13 @@ namespace Gif2Textures
             }
 
             // Create the last texture(Maybe only texture) from [1...textureCountForFinalTexture](frame) if needed
-            var finalColors = new Color32[textureOtherThanLastWidth * textureOtherThanLastHeight];
+            var finalColors = new Color32[lastTextureWidth * lastTextureHeight];
 
             var anyValidPixel = false;
-            for (var k = 0; k < heightCountOfOtherTextures; ++k)
+            for (var k = 0; k < heightCountOfLastTexture; ++k)
             {
                 var l = 0;
-                for (; l < widthCountOfOtherTextures && frameIdx < frameCount; ++l)
+                for (; l < widthCountOfLastTexture && frameIdx < frameCount; ++l)
                 {
                     var offsetX = 0;
                     var offsetY = 0;
@@ -667,7 +667,7 @@ namespace Gif2Textures
                     m_Frames[frameIdx].height = actualHeightInAtlas;
 
                     bool isValidPixel;
-                    loader.GetNextFrame(finalColors, textureOtherThanLastWidth, textureOtherThanLastHeight, offsetX, offsetY, actualWidthInAtlas, actualHeightInAtlas, out m_Frames[frameIdx].delay, out isValidPixel);
+                    loader.GetNextFrame(finalColors, lastTextureWidth, lastTextureHeight, offsetX, offsetY, actualWidthInAtlas, actualHeightInAtlas, out m_Frames[frameIdx].delay, out isValidPixel);
                     anyValidPixel |= isValidPixel;
                     frameIdx++;
                     m_LoadingProgress = (float)frameIdx / frameCount;
@@ -681,8 +681,8 @@ namespace Gif2Textures
                     var beginY = k * singleHeight;
                     for (var y = beginY; y < beginY + singleHeight; ++y)
                     {
-                        var beginX = y * textureOtherThanLastWidth;
-                        for (var x = beginX + l * singleWidth; x < beginX + textureOtherThanLastWidth; ++x)
+                        var beginX = y * lastTextureWidth;
+                        for (var x = beginX + l * singleWidth; x < beginX + lastTextureWidth; ++x)
                         {
                             // If any frame reported a valid pixel, the empty area becomes
                             // transparent; otherwise it becomes opaque.
@@ -696,12 +696,12 @@ namespace Gif2Textures
             {
                 m_ColorList.Enqueue(new TextureColors
                 {
-                    width = textureOtherThanLastWidth,
-                    height = textureOtherThanLastHeight,
+                    width = lastTextureWidth,
+                    height = lastTextureHeight,
                     colors = finalColors,
                 });
             }
-            CacheTexture(totalTextureCount - 1, textureOtherThanLastWidth, textureOtherThanLastHeight, finalColors);
+            CacheTexture(totalTextureCount - 1, lastTextureWidth, lastTextureHeight, finalColors);
 
             // The json is written last, so if loading stops early there is no json and the cache
             // is not used.
